@@ -1,0 +1,7 @@
+using UnityEngine;
+
+public class ServerData : MonoBehaviour
+{
+    public ushort serverPort;
+    public int ccu;
+}
