@@ -427,7 +427,7 @@ public class Server : MonoBehaviour
         Net_SendPlayerHealth playerHealth_msg = new Net_SendPlayerHealth();
         playerHealth_msg.color = inRoomPlayer.color;
         playerHealth_msg.health = inRoomPlayer.health;
-        if (inRoomPlayer.health == 0)
+        if (inRoomPlayer.health <= 0)
         {
             Net_SendLose loseMsg = new Net_SendLose();
             SendDataToClientMain(loseMsg, GetConnectionByNickname(inRoomPlayer.nickname));
@@ -475,8 +475,8 @@ public class Server : MonoBehaviour
                 int totalLives = UnityEngine.Random.Range(1,3);
                 int totalBlank = totalShots - totalLives;
                 System.Random rng = new System.Random();
-                room.bullets = Enumerable.Repeat(new Bullets { type = 1 }, totalLives)
-                                     .Concat(Enumerable.Repeat(new Bullets { type = 0 }, totalBlank))
+                room.bullets = Enumerable.Range(0, totalLives).Select(_ => new Bullets { type = 1 })
+                                     .Concat(Enumerable.Range(0, totalBlank).Select(_ => new Bullets { type = 0 }))
                                      .OrderBy(b => rng.Next()).ToList();
                 for (int i = 0; i < room.inRoomPlayers.Count; i++)
                 {
@@ -528,7 +528,7 @@ public class Server : MonoBehaviour
         var playerName = connectionDictionary.FirstOrDefault(x => x.Value == nc).Key;
         IMongoCollection<Player> collection = mongo.db.GetCollection<Player>("Players");
         Player thisPlayer = collection.Find(p => p.nickname == playerName).FirstOrDefault();
-        Rooms room = Rooms.FirstOrDefault(r => r.roomId == thisPlayer.inRoomId);
+        Rooms room = Rooms.FirstOrDefault(r => r.inRoomPlayers.Contains(inRoomPlayer));
         Net_StartAlert alert_Msg = new Net_StartAlert();
         alert_Msg.inRoomPlayers = room.inRoomPlayers;
         alert_Msg.rounds = room.rounds;
@@ -573,6 +573,7 @@ public class Server : MonoBehaviour
                     if (PrevRoom.inRoomPlayers[i].nickname == playerName)
                     {
                         alert_Msg.c = PrevRoom.inRoomPlayers[i].color;
+                        PrevRoom.inRoomPlayers[i].isOnline = true;
                     }
                     alert_Msg.bullets = PrevRoom.bullets;
                 }
@@ -635,8 +636,8 @@ public class Server : MonoBehaviour
             int totalLives = UnityEngine.Random.Range(1,3);
             int totalBlank = totalShots - totalLives;
             System.Random rng = new System.Random();
-            availableRoom.bullets = Enumerable.Repeat(new Bullets { type = 1 }, totalLives)
-                                 .Concat(Enumerable.Repeat(new Bullets { type = 0 }, totalBlank))
+            availableRoom.bullets = Enumerable.Range(0, totalLives).Select(_ => new Bullets { type = 1 })
+                                 .Concat(Enumerable.Range(0, totalBlank).Select(_ => new Bullets { type = 0 }))
                                  .OrderBy(b => rng.Next()).ToList();
             StartGame(availableRoom);
         }
@@ -1064,6 +1065,7 @@ public class Server : MonoBehaviour
                 plyr.deviceId = msg.deviceId;
                 plyr.IsOnline = true;
                 collection.InsertOne(plyr);
+                PlayerConnect(plyr, nc);
 
                 Net_SignupRes signupRes_msg = new Net_SignupRes();
                 signupRes_msg.status = true;
