@@ -62,22 +62,16 @@ namespace UnityEngine
 
     public class WaitForSeconds
     {
-        public float seconds;
-
         public WaitForSeconds(float seconds)
         {
-            this.seconds = seconds;
         }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public class HeaderAttribute : Attribute
     {
-        public string header;
-
         public HeaderAttribute(string header)
         {
-            this.header = header;
         }
     }
 

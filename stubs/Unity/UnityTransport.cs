@@ -51,7 +51,6 @@ namespace Unity.Networking.Transport
         {
             Empty,
             Data,
-            Connect,
             Disconnect
         }
     }

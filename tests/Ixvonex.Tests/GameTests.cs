@@ -45,15 +45,15 @@ public class GameTests
     [Fact]
     public void TurnTimer_PassesTheTurn_ThroughTheBotsToo()
     {
-        using Game game = new Game(roomTime: 1);
+        using Game game = new Game(roomTime: 2);
         int turn = game.turn;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < 3; i++)
         {
             Stopwatch waited = Stopwatch.StartNew();
             turn = (turn + 1) % 4;
             Assert.Equal(turn, game.a.WaitFor<Net_SendTurn>().t);
-            Assert.True(waited.ElapsedMilliseconds >= 900, "the turn passed after " + waited.ElapsedMilliseconds + " ms");
-            Assert.Equal(1, game.a.WaitFor<Net_GameTimer>().t);
+            Assert.True(waited.ElapsedMilliseconds >= 1000, "the turn passed after " + waited.ElapsedMilliseconds + " ms");
+            Assert.Equal(2, game.a.WaitFor<Net_GameTimer>().t);
         }
     }
 

@@ -124,7 +124,7 @@ class Client : IDisposable
     public Client(GameServer server)
     {
         // The server prints that it started just before it listens.
-        for (Stopwatch waited = Stopwatch.StartNew(); tcp?.Connected != true; Thread.Sleep(50))
+        for (Stopwatch waited = Stopwatch.StartNew(); tcp == null;)
         {
             try
             {
@@ -132,6 +132,7 @@ class Client : IDisposable
             }
             catch (SocketException) when (waited.Elapsed < Program.Timeout)
             {
+                Thread.Sleep(50);
             }
         }
         stream = tcp.GetStream();
