@@ -90,6 +90,7 @@ namespace Unity.Networking.Transport
         }
 
         Socket listener;
+        byte[] buffer = new byte[4096];
         int lastConnectionId;
         int lastPipelineId;
         Dictionary<NetworkConnection, Peer> peers = new Dictionary<NetworkConnection, Peer>();
@@ -143,7 +144,6 @@ namespace Unity.Networking.Transport
         /// <summary>Reads what has arrived on every connection and splits it into messages.</summary>
         public JobHandle ScheduleUpdate()
         {
-            byte[] buffer = new byte[4096];
             foreach (Peer peer in peers.Values)
             {
                 try
