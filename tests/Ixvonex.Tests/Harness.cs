@@ -230,7 +230,7 @@ class Game : IDisposable
     public Client Holder(Net_StartAlert state, int item) => new[] { a, b }.FirstOrDefault(p => Seat(state, p).items.Contains(item));
 
     /// <summary>The room as the server holds it: a player in a live room who joins again gets it.</summary>
-    public Net_StartAlert State(Client player = null) => (player ?? a).Do(new Net_JoinRoom()).Of<Net_StartAlert>().Last();
+    public Net_StartAlert State() => a.Do(new Net_JoinRoom()).Of<Net_StartAlert>().Last();
 
     public InRoomPlayers Seat(Net_StartAlert state, Client player) => state.inRoomPlayers.Single(p => p.nickname == player.nickname);
 
