@@ -246,7 +246,7 @@ class Game : IDisposable
         return player;
     }
 
-    /// <summary>Shoots the front shell at Goshi until the room is ready.</summary>
+    /// <summary>Shoots the front shell at Goshi until the room is ready, then forgets what the shots sent.</summary>
     public Net_StartAlert Arrange(Func<Net_StartAlert, bool> ready)
     {
         for (int shots = 0; shots < 100; shots++)
@@ -254,6 +254,7 @@ class Game : IDisposable
             Net_StartAlert state = State();
             if (ready(state))
             {
+                Clear();
                 return state;
             }
             turn = TurnToPlayer().Do(new Net_Shoot { c = 0 }).Of<Net_SendTurn>().Last().t;
