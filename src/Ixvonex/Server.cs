@@ -11,6 +11,7 @@ using MongoDB.Driver;
 using MongoDB.Bson;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Security.Cryptography;
 
 public class Server : MonoBehaviour
 {
@@ -382,8 +383,9 @@ public class Server : MonoBehaviour
                 break;
             case 4://adre
                 break;
-            case 5://broken
-                room.bullets.RemoveAt(0);
+            case 5://broken, all but the last shell
+                if (room.bullets.Count > 1)
+                    room.bullets.RemoveAt(0);
                 break;
             case 6://reverse
                 room.reverse = true;
@@ -414,8 +416,9 @@ public class Server : MonoBehaviour
                 inRoomPlayer.health += 1;
                 UpdatePlayerHealth(room, inRoomPlayer);
                 break;
-            case 5://broken
-                room.bullets.RemoveAt(0);
+            case 5://broken, all but the last shell
+                if (room.bullets.Count > 1)
+                    room.bullets.RemoveAt(0);
                 break;
             case 6://reverse
                 room.reverse = true;
@@ -506,8 +509,6 @@ public class Server : MonoBehaviour
             if (msg.c == -1)
             {
                 print($"3, Bullet: {thisBullet.type}, Target: {msg.c}");
-                room.inRoomPlayers[room.turn].health -= dgmg;
-                UpdatePlayerHealth(room, room.inRoomPlayers[room.turn]);
                 NextTurn(room);
                 return;
             }
@@ -978,15 +979,16 @@ public class Server : MonoBehaviour
                                                         .Include(p => p.Avatar)
                                                         .Include(p => p.IsOnline)
                                                         .Include(p => p.inRoomId)
+                                                        .Include(p => p.Password)
                                                          .Include(p => p.Coins)
                                                          .Include(p => p.Gems);
 
             // Find the player document with the matching nickname and project the required fields
-            var result = collection.Find(p => p.nickname == msg.nickname && p.Password == msg.password)
+            var result = collection.Find(p => p.nickname == msg.nickname)
                                    .Project(projection).FirstOrDefault();
 
             // Check for if the player exist and password is correct
-            if (result != null)
+            if (result != null && PasswordMatches(msg.password, result.GetValue("Password", "").ToString()))
             {
                 // If a document was found, extract the fields
                 string playerNickname = result.GetValue("nickname", "").AsString;
@@ -1059,7 +1061,7 @@ public class Server : MonoBehaviour
             {
                 Player plyr = new Player();
                 plyr.nickname = msg.nickname;
-                plyr.Password = msg.password;
+                plyr.Password = HashPassword(msg.password, RandomNumberGenerator.GetBytes(16));
                 plyr.Age = msg.age;
                 plyr.phoneNumber = msg.phonNumber;
                 plyr.deviceId = msg.deviceId;
@@ -1143,6 +1145,22 @@ public class Server : MonoBehaviour
         }
     }
 
+
+    /// <summary>
+    /// A password as it is stored: a salt and its PBKDF2 hash, both base64
+    /// </summary>
+    string HashPassword(string password, byte[] salt)
+    {
+        byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100000, HashAlgorithmName.SHA256, 32);
+        return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(hash);
+    }
+    bool PasswordMatches(string password, string stored)
+    {
+        string[] parts = stored.Split(':');
+        return parts.Length == 2 && CryptographicOperations.FixedTimeEquals(
+            System.Text.Encoding.UTF8.GetBytes(HashPassword(password, Convert.FromBase64String(parts[0]))),
+            System.Text.Encoding.UTF8.GetBytes(stored));
+    }
 
     public void SendDataToClientMain(Netmsg_Main msg, NetworkConnection nc)
     {

@@ -34,7 +34,8 @@ public class AccountTests
         Net_SignupRes answer = client.SignUp();
         Assert.Equal((true, 0, client.nickname, "avatar_0", 0, 0), (answer.status, answer.message, answer.nickname, answer.avatar, answer.coin, answer.gem));
         Player stored = Database.Find(client.nickname);
-        Assert.Equal(("pw", 20, client.phone, client.device, true, ""), (stored.Password, stored.Age, stored.phoneNumber, stored.deviceId, stored.IsOnline, stored.inRoomId));
+        Assert.Equal((20, client.phone, client.device, true, ""), (stored.Age, stored.phoneNumber, stored.deviceId, stored.IsOnline, stored.inRoomId));
+        Assert.NotEqual("pw", stored.Password);
 
         client.Dispose();
         Database.WaitUntil(client.nickname, p => !p.IsOnline);

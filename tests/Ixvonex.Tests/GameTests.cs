@@ -66,7 +66,8 @@ public class GameTests
         foreach (Bullets shell in game.start.bullets)
         {
             Client shooter = game.TurnToPlayer();
-            got = shooter.Do(new Net_Shoot { c = 0 });
+            // Live shells at Goshi, blanks at oneself: a blank costs nobody health.
+            got = shooter.Do(new Net_Shoot { c = shell.type == 1 ? 0 : -1 });
             List<JObject> seen = (shooter == game.a ? game.b : game.a).Sync();
             health -= shell.type;
             foreach (List<JObject> messages in new[] { got, seen })
@@ -150,6 +151,12 @@ public class GameTests
         before = game.Arrange(s => (holder = game.Holder(s, 5)) != null && s.bullets.Count > 1);
         holder.Do(new Net_SendItem { i = 5 });
         Assert.Equal(before.bullets.Skip(1).Select(b => b.type), game.State().bullets.Select(b => b.type));
+
+        // The last shell can't be broken: it stays to be shot.
+        before = game.Arrange(s => (holder = game.Holder(s, 5)) != null && s.bullets.Count == 1);
+        holder.Do(new Net_SendItem { i = 5 });
+        Assert.Single(game.State().bullets);
+        Assert.Single(game.TurnToPlayer().Do(new Net_Shoot { c = 0 }).Of<Net_ShootRes>());
     }
 
     [Fact]
