@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using Unity.Collections;
 using Unity.Networking.Transport;
 using UnityEngine;
-using UltimateJson;
+using Newtonsoft.Json;
 using System.Linq;
 using MongoDB.Driver;
 using MongoDB.Bson;
@@ -178,7 +178,7 @@ public class Server : MonoBehaviour
     {
         if (dataString.Contains(@"""OP"""))
         {
-            Netmsg_Main main_msg = UltimateJson.JsonObject.Deserialise<Netmsg_Main>(dataString);
+            Netmsg_Main main_msg = JsonConvert.DeserializeObject<Netmsg_Main>(dataString);
             HandleNetmsgMain(main_msg, dataString, nc);
         }
     }
@@ -190,43 +190,43 @@ public class Server : MonoBehaviour
                 SendDataToClientMain(msg, nc);
                 break;
             case NetOP.AutoLogin:
-                Net_AutoLogin AutoLogin_msg = UltimateJson.JsonObject.Deserialise<Net_AutoLogin>(dataString);
+                Net_AutoLogin AutoLogin_msg = JsonConvert.DeserializeObject<Net_AutoLogin>(dataString);
                 AutoLoginRequest(AutoLogin_msg, nc);
                 break;
             case NetOP.Login:
-                Net_Login login_msg = UltimateJson.JsonObject.Deserialise<Net_Login>(dataString);
+                Net_Login login_msg = JsonConvert.DeserializeObject<Net_Login>(dataString);
                 LoginResponse(login_msg, nc);
                 break;
             case NetOP.SignUp:
-                Net_Signup Signup_msg = UltimateJson.JsonObject.Deserialise<Net_Signup>(dataString);
+                Net_Signup Signup_msg = JsonConvert.DeserializeObject<Net_Signup>(dataString);
                 SignupResponse(Signup_msg, nc);
                 break;
             case NetOP.GetPlayerCoin:
-                Net_GetPlayerCoin GetPlayerCoin_msg = UltimateJson.JsonObject.Deserialise<Net_GetPlayerCoin>(dataString);
+                Net_GetPlayerCoin GetPlayerCoin_msg = JsonConvert.DeserializeObject<Net_GetPlayerCoin>(dataString);
                 GetPlayerCoinResponse(GetPlayerCoin_msg, nc);
                 break;
             case NetOP.JoinRoom:
-                Net_JoinRoom JoinRoom_msg = UltimateJson.JsonObject.Deserialise<Net_JoinRoom>(dataString);
+                Net_JoinRoom JoinRoom_msg = JsonConvert.DeserializeObject<Net_JoinRoom>(dataString);
                 JoinRoomResponse(JoinRoom_msg, nc);
                 break;
             case NetOP.Shot:
-                Net_Shoot Shoot_msg = UltimateJson.JsonObject.Deserialise<Net_Shoot>(dataString);
+                Net_Shoot Shoot_msg = JsonConvert.DeserializeObject<Net_Shoot>(dataString);
                 ShootResponse(Shoot_msg, nc);
                 break;
             case NetOP.SendItem:
-                Net_SendItem SendItem_msg = UltimateJson.JsonObject.Deserialise<Net_SendItem>(dataString);
+                Net_SendItem SendItem_msg = JsonConvert.DeserializeObject<Net_SendItem>(dataString);
                 SendItemResponse(SendItem_msg, nc);
                 break;
             case NetOP.SendMessageInRoom:
-                Net_SendMessageInRoom SendMessageInRoom_msg = UltimateJson.JsonObject.Deserialise<Net_SendMessageInRoom>(dataString);
+                Net_SendMessageInRoom SendMessageInRoom_msg = JsonConvert.DeserializeObject<Net_SendMessageInRoom>(dataString);
                 SendMessageInRoomResponse(SendMessageInRoom_msg, nc);
                 break;
             case NetOP.AnimationMovment:
-                Net_syncAnim syncAnim_msg = UltimateJson.JsonObject.Deserialise<Net_syncAnim>(dataString);
+                Net_syncAnim syncAnim_msg = JsonConvert.DeserializeObject<Net_syncAnim>(dataString);
                 SyncAnim(syncAnim_msg, nc);
                 break;
             case NetOP.StopAnimMovment:
-                Net_syncMovement syncMovement_msg = UltimateJson.JsonObject.Deserialise<Net_syncMovement>(dataString);
+                Net_syncMovement syncMovement_msg = JsonConvert.DeserializeObject<Net_syncMovement>(dataString);
                 SyncMovement(syncMovement_msg, nc);
                 break;
         }
@@ -1164,7 +1164,7 @@ public class Server : MonoBehaviour
 
     public void SendDataToClientMain(Netmsg_Main msg, NetworkConnection nc)
     {
-        string jsonData = UltimateJson.JsonObject.Serialise(msg);
+        string jsonData = JsonConvert.SerializeObject(msg);
 
         FixedString4096Bytes temp = (FixedString4096Bytes)jsonData;
 
