@@ -236,7 +236,6 @@ public class Server : MonoBehaviour
     {
         // Get the nickname of the player who sent the request
         var playerName = connectionDictionary.FirstOrDefault(x => x.Value == nc).Key;
-        var selectedPlayerConn = GetConnectionByNickname(playerName);
         IMongoCollection<Player> collection = mongo.db.GetCollection<Player>("Players");
         Player thisPlayer = collection.Find(p => p.nickname == playerName).FirstOrDefault();
         if (thisPlayer == null)
@@ -261,7 +260,6 @@ public class Server : MonoBehaviour
     {
         // Get the nickname of the player who sent the request
         var playerName = connectionDictionary.FirstOrDefault(x => x.Value == nc).Key;
-        var selectedPlayerConn = GetConnectionByNickname(playerName);
         IMongoCollection<Player> collection = mongo.db.GetCollection<Player>("Players");
         Player thisPlayer = collection.Find(p => p.nickname == playerName).FirstOrDefault();
         if (thisPlayer == null)
@@ -318,7 +316,6 @@ public class Server : MonoBehaviour
     {
         // Get the nickname of the player who sent the request
         var playerName = connectionDictionary.FirstOrDefault(x => x.Value == nc).Key;
-        var selectedPlayerConn = GetConnectionByNickname(playerName);
         IMongoCollection<Player> collection = mongo.db.GetCollection<Player>("Players");
         Player thisPlayer = collection.Find(p => p.nickname == playerName).FirstOrDefault();
         if (thisPlayer == null)
@@ -524,11 +521,6 @@ public class Server : MonoBehaviour
     }
     public void UpdateStatus(InRoomPlayers inRoomPlayer)
     {
-        NetworkConnection nc = GetConnectionByNickname(inRoomPlayer.nickname);
-        // Get the nickname of the player who sent the request
-        var playerName = connectionDictionary.FirstOrDefault(x => x.Value == nc).Key;
-        IMongoCollection<Player> collection = mongo.db.GetCollection<Player>("Players");
-        Player thisPlayer = collection.Find(p => p.nickname == playerName).FirstOrDefault();
         Rooms room = Rooms.FirstOrDefault(r => r.inRoomPlayers.Contains(inRoomPlayer));
         Net_StartAlert alert_Msg = new Net_StartAlert();
         alert_Msg.inRoomPlayers = room.inRoomPlayers;
@@ -616,10 +608,7 @@ public class Server : MonoBehaviour
             });
         }
 
-        var randomString = connectionDictionary.FirstOrDefault(x => x.Value == nc).Key;
-        NetworkConnection randomStringsConn = GetConnectionByNickname(randomString);
-        IMongoCollection<Player> collection2 = mongo.db.GetCollection<Player>("Players");
-        Player player = collection2.Find(p => p.nickname == randomString).FirstOrDefault();
+        Player player = collection.Find(p => p.nickname == playerName).FirstOrDefault();
         availableRoom.inRoomPlayers.Add(new InRoomPlayers
         {
             nickname = player.nickname,
@@ -993,7 +982,6 @@ public class Server : MonoBehaviour
                 // If a document was found, extract the fields
                 string playerNickname = result.GetValue("nickname", "").AsString;
                 string playerAvatar = result.GetValue("Avatar", "").AsString;
-                int playerInternalId = result.GetValue("internalId", 0).AsInt32;
                 int playerCoins = result.GetValue("Coins", 0).AsInt32;
                 int playerGems = result.GetValue("Gems", 0).AsInt32;
                 Boolean playerIsOnline = result.GetValue("IsOnline", false).AsBoolean;
@@ -1166,12 +1154,11 @@ public class Server : MonoBehaviour
     {
         string jsonData = JsonConvert.SerializeObject(msg);
 
-        FixedString4096Bytes temp = (FixedString4096Bytes)jsonData;
+        FixedString4096Bytes fixedJson = jsonData;
 
-        NetworkPipeline selectedPipeline = _reliablePipeline;
-        if (m_serverDrive.BeginSend(selectedPipeline, nc, out DataStreamWriter dataWriter) == 0)
+        if (m_serverDrive.BeginSend(_reliablePipeline, nc, out DataStreamWriter dataWriter) == 0)
         {
-            dataWriter.WriteFixedString4096(temp);
+            dataWriter.WriteFixedString4096(fixedJson);
             m_serverDrive.EndSend(dataWriter);
         }
         else
