@@ -161,7 +161,7 @@ public class Server : MonoBehaviour
     /// <summary>
     /// Generates a random alphanumeric string, used for unique ID
     /// </summary>
-    private string GenerateRandomNumber(int length)
+    private string GenerateRandomString(int length)
     {
         var random = new System.Random();
         const string chars = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
@@ -485,20 +485,20 @@ public class Server : MonoBehaviour
                 }
                 print("rouns swap: " + room.rounds);
             }
-            int dgmg = room.boostShot ? 2 : 1;
+            int damage = room.boostShot ? 2 : 1;
             if (thisBullet.type == 1)
             {
                 if (msg.c == -1)
                 {
                     print($"1, Bullet: {thisBullet.type}, Target: {msg.c}");
-                    player.health -= dgmg;
+                    player.health -= damage;
                     UpdatePlayerHealth(room, player);
                     NextTurn(room);
                     return;
                 }
                 print($"2, Bullet: {thisBullet.type}, Target: {msg.c}");
                 InRoomPlayers p = room.inRoomPlayers.FirstOrDefault(r => r.color == msg.c);
-                p.health -= dgmg;
+                p.health -= damage;
                 UpdatePlayerHealth(room, p);
                 NextTurn(room);
                 return;
@@ -583,7 +583,7 @@ public class Server : MonoBehaviour
         Rooms availableRoom = Rooms.FirstOrDefault(r => r.gameType == 4 && r.inRoomPlayers.Count < r.membersLimit);
         if (availableRoom == null)
         {
-            string uniqueid = GenerateRandomNumber(16);
+            string uniqueid = GenerateRandomString(16);
             availableRoom = new Rooms { roomId = uniqueid, gameType = 4, membersLimit = 4, inGame = false, turn = -1, reverse = false, cost = 0,
                                         bullets = new List<Bullets>(), inRoomPlayers = new List<InRoomPlayers>(), rounds = 1};
             Rooms.Add(availableRoom);
