@@ -688,7 +688,7 @@ public class Server : MonoBehaviour
                 SendDataToClientMain(startingGame_msg, GetConnectionByNickname(nickname));
             }
 
-            for (int i = 5; i > 0; i--)
+            for (int i = waitTime; i > 0; i--)
             {
                 if(room == null || !room.inGame || token.IsCancellationRequested)
                 {
