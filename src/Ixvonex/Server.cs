@@ -608,17 +608,16 @@ public class Server : MonoBehaviour
             });
         }
 
-        Player player = collection.Find(p => p.nickname == playerName).FirstOrDefault();
         availableRoom.inRoomPlayers.Add(new InRoomPlayers
         {
-            nickname = player.nickname,
-            avatar = player.Avatar,
-            isOnline = player.IsOnline,
+            nickname = plCheck.nickname,
+            avatar = plCheck.Avatar,
+            isOnline = plCheck.IsOnline,
             color = availableRoom.inRoomPlayers.Count,
             health = 3,
             items = Enumerable.Range(0, 6).OrderBy(x => UnityEngine.Random.value).Take(4).ToList()
         });
-        Debug.Log("Player " + player.nickname + " joined Room " + availableRoom.roomId);
+        Debug.Log("Player " + plCheck.nickname + " joined Room " + availableRoom.roomId);
         if (availableRoom.inRoomPlayers.Count == availableRoom.membersLimit)
         {
             availableRoom.inGame = true;
